@@ -39,8 +39,8 @@ namespace VCB_COM_4_0
             // on makes the catch block delete the snapshot, so nothing is left behind on the host.
             bool bSnapShotCreated = false;
 
-            // This list is filled only by the second disk pass, so the boot disk's datastore type
-            // is never added. Its entries line up with SnapURL starting from the second path.
+            // Each path added to SnapURL adds its datastore type here, so the entries line up
+            // with SnapURL, boot disk first.
             List<int> datastoreTypeList = new List<int>();
 
             // Every out value gets a default first, so any early return or exception leaves the
@@ -315,6 +315,7 @@ namespace VCB_COM_4_0
                                             SnapURL += (bacinginfo.fileName).ToString();
                                             SnapURL += "*";
                                             SnapURLCount += 1;
+                                            datastoreTypeList.Add(GetDataStoreType(bacinginfo.datastore));
                                             break; //FIRST DISK(C:\) has  to be passed as the fisrt item in the SnapURL or at the beginning.
                                         }
                                         if (!(thickDiskFound))
@@ -384,6 +385,7 @@ namespace VCB_COM_4_0
                                                 SnapURL += (bacinginfo.fileName).ToString();
                                                 SnapURL += "*";
                                                 SnapURLCount += 1;
+                                                datastoreTypeList.Add(GetDataStoreType(bacinginfo.datastore));
                                                 break;
                                             }
                                         }
