@@ -220,10 +220,10 @@ namespace VCB_COM_4_0
             spec.objectSet[0].skip = false;
             spec.objectSet[0].obj = mor;
 
-            ObjectContent[] oContAry = Vim_Service.RetrieveProperties(Service_Content.propertyCollector, new PropertyFilterSpec[] { spec });
-            if (oContAry == null || oContAry.Length <= 0 || oContAry[0].propSet == null)
+            ObjectContent[] objectContents = Vim_Service.RetrieveProperties(Service_Content.propertyCollector, new PropertyFilterSpec[] { spec });
+            if (objectContents == null || objectContents.Length <= 0 || objectContents[0].propSet == null)
                 return new DynamicProperty[0];
-            return oContAry[0].propSet;
+            return objectContents[0].propSet;
         }
 
         /// <summary>
@@ -255,7 +255,7 @@ namespace VCB_COM_4_0
         /// True when two of the first count '*'-terminated paths in SnapURL end in the same file
         /// name, ignoring case, since the copies land in one Windows folder.
         /// </summary>
-        private bool IsVMHasDulicateFileName(string SnapURL, int count)
+        private bool IsVMHasDuplicateFileName(string SnapURL, int count)
         {
             string[] paths = SnapURL.Split('*');
             HashSet<string> fileNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);

@@ -61,24 +61,23 @@ namespace VCB_COM_4_0
 
             // This is declared outside the try block so the catch block can close the config file
             // if serialization fails partway.
-            Stream sr = null;
+            Stream configStream = null;
 
             int iRetVal = -1;
 
-            // These two flags record which controller type the boot disk was found on. Thick means
-            // the boot disk is on an IDE controller; thin means it is on a SCSI controller. They
-            // select which of the two placement rules below puts the boot disk first.
-            Boolean thinDiskFound = false;
-            Boolean thickDiskFound = false;
+            // These two flags record which controller type, IDE or SCSI, the boot disk was found
+            // on. They select which of the two placement rules below puts the boot disk first.
+            Boolean scsiBootDiskFound = false;
+            Boolean ideBootDiskFound = false;
 
-            // diskcount and curcount let the first pass detect when it has reached the last
+            // deviceCount and devicesSeen let the first pass detect when it has reached the last
             // device. The SCSI boot disk is added only at that point.
-            int diskcount = 0;
-            int curcount = 0;
+            int deviceCount = 0;
+            int devicesSeen = 0;
 
             // This holds the boot disk path chosen by the first pass. The second pass compares
             // against it so the same disk is not added twice.
-            string primaryVMXfilename = "";
+            string bootDiskFileName = "";
 
             try
             {
@@ -167,13 +166,13 @@ namespace VCB_COM_4_0
                         spec.objectSet[0].skip = false;
                         spec.objectSet[0].obj = SnapTaskMor;
 
-                        ObjectContent[] oContAry = Vim_Service.RetrieveProperties(Service_Content.propertyCollector, new PropertyFilterSpec[] { spec });
-                        if (oContAry == null || oContAry.Length <= 0)
+                        ObjectContent[] taskContent = Vim_Service.RetrieveProperties(Service_Content.propertyCollector, new PropertyFilterSpec[] { spec });
+                        if (taskContent == null || taskContent.Length <= 0)
                         {
                             throw new Exception("Failed to retrieve Snapshot properties from the VM. ObjectContent is null or empty.\n");
                         }
 
-                        DynamicProperty[] dynPropsValue = oContAry[0].propSet;
+                        DynamicProperty[] dynPropsValue = taskContent[0].propSet;
 
                         if (dynPropsValue != null && dynPropsValue.Length > 0)
                         {
@@ -187,20 +186,20 @@ namespace VCB_COM_4_0
                             spec.objectSet[0].obj = VMSnapshot;
                             bSnapShotCreated = true;
 
-                            ObjectContent[] oContAry1 = Vim_Service.RetrieveProperties(Service_Content.propertyCollector, new PropertyFilterSpec[] { spec });
-                            if (oContAry1 == null || oContAry1.Length <= 0 || oContAry1[0].propSet == null || oContAry1[0].propSet.Length <= 0)
+                            ObjectContent[] deviceContent = Vim_Service.RetrieveProperties(Service_Content.propertyCollector, new PropertyFilterSpec[] { spec });
+                            if (deviceContent == null || deviceContent.Length <= 0 || deviceContent[0].propSet == null || deviceContent[0].propSet.Length <= 0)
                             {
                                 throw new Exception("Error in getting the virtual machine devices\n");
                             }
 
-                            dynPropsValue = oContAry1[0].propSet;
+                            dynPropsValue = deviceContent[0].propSet;
                             // This cast assumes the first returned property is the device array,
                             // since exactly one path was requested.
                             VirtualDevice[] deviceList = (VirtualDevice[])dynPropsValue[0].val;
 
-                            VirtualDevice controllerDevice = null;
+                            VirtualDevice scsiBootDisk = null;
 
-                            diskcount = deviceList.Length;
+                            deviceCount = deviceList.Length;
 
                             // First pass: find the boot disk, meaning unit 0 on a controller with
                             // bus number 0. An IDE boot disk is added as soon as it is reached. A
@@ -209,13 +208,13 @@ namespace VCB_COM_4_0
                             // the pass stops after adding one path.
                             foreach (VirtualDevice device in deviceList)
                             {
-                                curcount = curcount + 1;
+                                devicesSeen = devicesSeen + 1;
                                 if (device.backing != null)
                                 {
                                     if ((device.backing.GetType().Name.Equals("VirtualDiskFlatVer1BackingInfo")) || (device.backing.GetType().Name.Equals("VirtualDiskFlatVer2BackingInfo")) || (device.backing.GetType().Name.Equals("VirtualDiskSparseVer1BackingInfo")) || (device.backing.GetType().Name.Equals("VirtualDiskSparseVer2BackingInfo")) || (device.backing.GetType().Name.Equals("VirtualDiskRawDiskMappingVer1BackingInfo")) || (device.backing.GetType().Name.Equals("VirtualDiskSeSparseBackingInfo")))
                                     {
                                         // Only unit 0 is examined for the boot disk. Other disks
-                                        // pass through to the thickDiskFound check, which then
+                                        // pass through to the ideBootDiskFound check, which then
                                         // treats them as the boot disk once an IDE unit 0 disk has
                                         // been seen.
                                         if ((device.unitNumber).Equals(0))
@@ -233,13 +232,13 @@ namespace VCB_COM_4_0
                                                     {
                                                         if (controller.GetType().Name.Equals("VirtualIDEController"))
                                                         {
-                                                            thickDiskFound = true;
+                                                            ideBootDiskFound = true;
                                                             break;
                                                         }
                                                         else if (controller.GetType().Name.Equals("VirtualBusLogicController") || controller.GetType().Name.Equals("VirtualLsiLogicController") || controller.GetType().Name.Equals("VirtualLsiLogicSASController") || controller.GetType().Name.Equals("ParaVirtualSCSIController"))
                                                         {
-                                                            thinDiskFound = true;
-                                                            controllerDevice = device;
+                                                            scsiBootDiskFound = true;
+                                                            scsiBootDisk = device;
                                                             break;
                                                         }
                                                         else
@@ -255,9 +254,9 @@ namespace VCB_COM_4_0
                                             }//FIndBusNumberEnd
                                         }
                                         // If the IDE boot disk is independent, the continue leaves
-                                        // thickDiskFound set. The next disk that is not
+                                        // ideBootDiskFound set. The next disk that is not
                                         // independent is then added as the first path instead.
-                                        if (thickDiskFound)
+                                        if (ideBootDiskFound)
                                         {
                                             if (device.backing.GetType().Name.Equals("VirtualDiskFlatVer1BackingInfo"))
                                             {
@@ -310,67 +309,67 @@ namespace VCB_COM_4_0
 
                                             }
 
-                                            VirtualDeviceFileBackingInfo bacinginfo = (VirtualDeviceFileBackingInfo)device.backing;
-                                            primaryVMXfilename = bacinginfo.fileName;
-                                            SnapURL += (bacinginfo.fileName).ToString();
+                                            VirtualDeviceFileBackingInfo backingInfo = (VirtualDeviceFileBackingInfo)device.backing;
+                                            bootDiskFileName = backingInfo.fileName;
+                                            SnapURL += (backingInfo.fileName).ToString();
                                             SnapURL += "*";
                                             SnapURLCount += 1;
-                                            datastoreTypeList.Add(GetDataStoreType(bacinginfo.datastore));
+                                            datastoreTypeList.Add(GetDataStoreType(backingInfo.datastore));
                                             break; //FIRST DISK(C:\) has  to be passed as the fisrt item in the SnapURL or at the beginning.
                                         }
-                                        if (!(thickDiskFound))
+                                        if (!(ideBootDiskFound))
                                         {
                                             // This rule runs only while processing a disk-type
                                             // device that is also the last device in the list. A
                                             // SCSI boot disk is therefore not added if the list
                                             // ends with a device of another kind.
-                                            if (thinDiskFound && (diskcount == curcount) && (controllerDevice != null))
+                                            if (scsiBootDiskFound && (deviceCount == devicesSeen) && (scsiBootDisk != null))
                                             {
-                                                if (controllerDevice.backing.GetType().Name.Equals("VirtualDiskFlatVer1BackingInfo"))
+                                                if (scsiBootDisk.backing.GetType().Name.Equals("VirtualDiskFlatVer1BackingInfo"))
                                                 {
-                                                    VirtualDiskFlatVer1BackingInfo backing = (VirtualDiskFlatVer1BackingInfo)controllerDevice.backing;
+                                                    VirtualDiskFlatVer1BackingInfo backing = (VirtualDiskFlatVer1BackingInfo)scsiBootDisk.backing;
 
                                                     if ((backing.diskMode == "independent_nonpersistent") || (backing.diskMode == "independent_persistent"))
                                                         continue;
                                                 }
 
-                                                if (controllerDevice.backing.GetType().Name.Equals("VirtualDiskFlatVer2BackingInfo"))
+                                                if (scsiBootDisk.backing.GetType().Name.Equals("VirtualDiskFlatVer2BackingInfo"))
                                                 {
-                                                    VirtualDiskFlatVer2BackingInfo backing = (VirtualDiskFlatVer2BackingInfo)controllerDevice.backing;
+                                                    VirtualDiskFlatVer2BackingInfo backing = (VirtualDiskFlatVer2BackingInfo)scsiBootDisk.backing;
 
                                                     if ((backing.diskMode == "independent_nonpersistent") || (backing.diskMode == "independent_persistent"))
                                                         continue;
                                                 }
 
-                                                if (controllerDevice.backing.GetType().Name.Equals("VirtualDiskSparseVer1BackingInfo"))
+                                                if (scsiBootDisk.backing.GetType().Name.Equals("VirtualDiskSparseVer1BackingInfo"))
                                                 {
-                                                    VirtualDiskSparseVer1BackingInfo backing = (VirtualDiskSparseVer1BackingInfo)controllerDevice.backing;
-
-                                                    if ((backing.diskMode == "independent_nonpersistent") || (backing.diskMode == "independent_persistent"))
-                                                        continue;
-                                                }
-
-
-                                                if (controllerDevice.backing.GetType().Name.Equals("VirtualDiskSparseVer2BackingInfo"))
-                                                {
-                                                    VirtualDiskSparseVer2BackingInfo backing = (VirtualDiskSparseVer2BackingInfo)controllerDevice.backing;
+                                                    VirtualDiskSparseVer1BackingInfo backing = (VirtualDiskSparseVer1BackingInfo)scsiBootDisk.backing;
 
                                                     if ((backing.diskMode == "independent_nonpersistent") || (backing.diskMode == "independent_persistent"))
                                                         continue;
                                                 }
 
 
-                                                if (controllerDevice.backing.GetType().Name.Equals("VirtualDiskRawDiskMappingVer1BackingInfo"))
+                                                if (scsiBootDisk.backing.GetType().Name.Equals("VirtualDiskSparseVer2BackingInfo"))
                                                 {
-                                                    VirtualDiskRawDiskMappingVer1BackingInfo backing = (VirtualDiskRawDiskMappingVer1BackingInfo)controllerDevice.backing;
+                                                    VirtualDiskSparseVer2BackingInfo backing = (VirtualDiskSparseVer2BackingInfo)scsiBootDisk.backing;
 
                                                     if ((backing.diskMode == "independent_nonpersistent") || (backing.diskMode == "independent_persistent"))
                                                         continue;
                                                 }
 
-                                                if (controllerDevice.backing.GetType().Name.Equals("VirtualDiskSeSparseBackingInfo"))
+
+                                                if (scsiBootDisk.backing.GetType().Name.Equals("VirtualDiskRawDiskMappingVer1BackingInfo"))
                                                 {
-                                                    VirtualDiskSeSparseBackingInfo backing = (VirtualDiskSeSparseBackingInfo)controllerDevice.backing;
+                                                    VirtualDiskRawDiskMappingVer1BackingInfo backing = (VirtualDiskRawDiskMappingVer1BackingInfo)scsiBootDisk.backing;
+
+                                                    if ((backing.diskMode == "independent_nonpersistent") || (backing.diskMode == "independent_persistent"))
+                                                        continue;
+                                                }
+
+                                                if (scsiBootDisk.backing.GetType().Name.Equals("VirtualDiskSeSparseBackingInfo"))
+                                                {
+                                                    VirtualDiskSeSparseBackingInfo backing = (VirtualDiskSeSparseBackingInfo)scsiBootDisk.backing;
 
                                                     if ((backing.diskMode == "independent_nonpersistent") || (backing.diskMode == "independent_persistent"))
                                                         continue;
@@ -379,13 +378,13 @@ namespace VCB_COM_4_0
 
                                                 // The path added here is the one remembered at unit
                                                 // 0 on SCSI bus 0, not the current device.
-                                                VirtualDeviceFileBackingInfo bacinginfo = (VirtualDeviceFileBackingInfo)controllerDevice.backing;
+                                                VirtualDeviceFileBackingInfo backingInfo = (VirtualDeviceFileBackingInfo)scsiBootDisk.backing;
 
-                                                primaryVMXfilename = bacinginfo.fileName;
-                                                SnapURL += (bacinginfo.fileName).ToString();
+                                                bootDiskFileName = backingInfo.fileName;
+                                                SnapURL += (backingInfo.fileName).ToString();
                                                 SnapURL += "*";
                                                 SnapURLCount += 1;
-                                                datastoreTypeList.Add(GetDataStoreType(bacinginfo.datastore));
+                                                datastoreTypeList.Add(GetDataStoreType(backingInfo.datastore));
                                                 break;
                                             }
                                         }
@@ -482,16 +481,16 @@ namespace VCB_COM_4_0
                                             }
                                         }
 
-                                        VirtualDeviceFileBackingInfo bacinginfo = (VirtualDeviceFileBackingInfo)device.backing;
+                                        VirtualDeviceFileBackingInfo backingInfo = (VirtualDeviceFileBackingInfo)device.backing;
 
                                         // Only an exact path match with the boot disk is excluded.
                                         // Each added path also adds one datastore type entry.
-                                        if (!(bacinginfo.fileName.Equals(primaryVMXfilename)))
+                                        if (!(backingInfo.fileName.Equals(bootDiskFileName)))
                                         {
-                                            SnapURL += (bacinginfo.fileName).ToString();
+                                            SnapURL += (backingInfo.fileName).ToString();
                                             SnapURL += "*";
                                             SnapURLCount += 1;
-                                            datastoreTypeList.Add(GetDataStoreType(bacinginfo.datastore));
+                                            datastoreTypeList.Add(GetDataStoreType(backingInfo.datastore));
                                         }
                                     }
                                 }
@@ -514,13 +513,13 @@ namespace VCB_COM_4_0
                             // live config below.
                             props[0].pathSet = new String[] { "config" };
 
-                            ObjectContent[] oContAry3 = Vim_Service.RetrieveProperties(Service_Content.propertyCollector, new PropertyFilterSpec[] { spec });
-                            if (oContAry3 == null || oContAry3.Length <= 0 || oContAry3[0].propSet == null || oContAry3[0].propSet.Length <= 0)
+                            ObjectContent[] snapConfigContent = Vim_Service.RetrieveProperties(Service_Content.propertyCollector, new PropertyFilterSpec[] { spec });
+                            if (snapConfigContent == null || snapConfigContent.Length <= 0 || snapConfigContent[0].propSet == null || snapConfigContent[0].propSet.Length <= 0)
                             {
                                 throw new Exception("Error in getting the virtual machine snapshot config info\n");
                             }
 
-                            dynPropsValue = oContAry3[0].propSet;
+                            dynPropsValue = snapConfigContent[0].propSet;
                             VirtualMachineConfigInfo snapConfigInfo = (VirtualMachineConfigInfo)dynPropsValue[0].val;
 
                             // The same "config" path is now read from the VM itself. This gives a
@@ -528,13 +527,13 @@ namespace VCB_COM_4_0
                             // serialized.
                             props[0].type = VMMor.type;
                             spec.objectSet[0].obj = VMMor;
-                            ObjectContent[] oContAry2 = Vim_Service.RetrieveProperties(Service_Content.propertyCollector, new PropertyFilterSpec[] { spec });
-                            if (oContAry2 == null || oContAry2.Length <= 0 || oContAry2[0].propSet == null || oContAry2[0].propSet.Length <= 0)
+                            ObjectContent[] vmConfigContent = Vim_Service.RetrieveProperties(Service_Content.propertyCollector, new PropertyFilterSpec[] { spec });
+                            if (vmConfigContent == null || vmConfigContent.Length <= 0 || vmConfigContent[0].propSet == null || vmConfigContent[0].propSet.Length <= 0)
                             {
                                 throw new Exception("Error in getting the virtual machine config info.\n");
                             }
 
-                            dynPropsValue = oContAry2[0].propSet;
+                            dynPropsValue = vmConfigContent[0].propSet;
 
                             VirtualMachineConfigInfo vmConfigInfo = (VirtualMachineConfigInfo)dynPropsValue[0].val;
           
@@ -548,9 +547,9 @@ namespace VCB_COM_4_0
                             foreach (VirtualDevice snapdevice in snapConfigInfo.hardware.device)
                             {
                                 deviceindex = 0;
-                                foreach (VirtualDevice devicetemp in vmConfigInfo.hardware.device)
+                                foreach (VirtualDevice vmDevice in vmConfigInfo.hardware.device)
                                 {
-                                    if (snapdevice.key == devicetemp.key)
+                                    if (snapdevice.key == vmDevice.key)
                                     {
                                         if (snapdevice.GetType().Name.Equals("VirtualBusLogicController") || snapdevice.GetType().Name.Equals("VirtualLsiLogicController") || snapdevice.GetType().Name.Equals("VirtualLsiLogicSASController") || snapdevice.GetType().Name.Equals("ParaVirtualSCSIController"))
                                         {
@@ -566,9 +565,9 @@ namespace VCB_COM_4_0
                             // Disk paths are rewritten for restore only when the config is being
                             // saved and SnapURL contains duplicate file names. Otherwise proxyURL
                             // is simply a copy of SnapURL.
-                            if (bGetVMConfig && IsVMHasDulicateFileName(SnapURL, SnapURLCount))
+                            if (bGetVMConfig && IsVMHasDuplicateFileName(SnapURL, SnapURLCount))
                             {
-                                int dataset_count = 1;
+                                int datastoreNumber = 1;
                                 // When bGetVMConfig is true, strConfigBackingFile must not be
                                 // null, because its length is read here. The length decides which
                                 // naming format is used for the rewritten disk files.
@@ -646,47 +645,47 @@ namespace VCB_COM_4_0
 
                                             }
 
-                                            VirtualDeviceFileBackingInfo bacinginfo = (VirtualDeviceFileBackingInfo)device.backing;
+                                            VirtualDeviceFileBackingInfo backingInfo = (VirtualDeviceFileBackingInfo)device.backing;
 
                                             // Only paths containing '/' are rewritten. The
                                             // directory part, including the trailing '/', is kept.
                                             // For example, "[ds1] vm/disk.vmdk" keeps "[ds1] vm/"
                                             // and appends the newly formatted file name.
-                                            int lasemarker = (bacinginfo.fileName).ToString().LastIndexOf('/');
+                                            int lastSlash = (backingInfo.fileName).ToString().LastIndexOf('/');
 
-                                            if (lasemarker != -1)
+                                            if (lastSlash != -1)
                                             {
-                                                string tempURLs_2;
-                                                tempURLs_2 = bacinginfo.fileName.ToString().Substring(0, lasemarker + 1);
+                                                string renamedPath;
+                                                renamedPath = backingInfo.fileName.ToString().Substring(0, lastSlash + 1);
 
-                                                string vmconfdata;
+                                                string renamedFileName;
 
                                                 if (bIsVMHasMaxPathFile)
                                                 {
-                                                    // dataset_count starts at 1 and goes up once for
+                                                    // datastoreNumber starts at 1 and goes up once for
                                                     // each disk renamed in datastore format, so each
                                                     // renamed disk gets a distinct number.
-                                                    vmconfdata = URLDataStoreFormat(bacinginfo.fileName.ToString(), dataset_count);
-                                                    ++dataset_count;
+                                                    renamedFileName = URLDataStoreFormat(backingInfo.fileName.ToString(), datastoreNumber);
+                                                    ++datastoreNumber;
                                                 }
                                                 else
                                                 {
-                                                    vmconfdata = URLSimpleFormat(bacinginfo.fileName.ToString());
+                                                    renamedFileName = URLSimpleFormat(backingInfo.fileName.ToString());
                                                 }
 
                                                 // A null result leaves that disk's config path
                                                 // unchanged and leaves it out of proxyURL. In that
                                                 // case proxyURLCount can end up lower than
                                                 // SnapURLCount.
-                                                if (vmconfdata != null)
+                                                if (renamedFileName != null)
                                                 {
-                                                    tempURLs_2 += vmconfdata;
+                                                    renamedPath += renamedFileName;
 
                                                     // This changes the config object in place, so the
                                                     // serialized vmconfig.dat records the renamed disk
                                                     // paths.
-                                                    bacinginfo.fileName = tempURLs_2;
-                                                    proxyURL += tempURLs_2;
+                                                    backingInfo.fileName = renamedPath;
+                                                    proxyURL += renamedPath;
                                                     proxyURL += '*';
                                                     proxyURLCount += 1;
                                                 }
@@ -715,12 +714,12 @@ namespace VCB_COM_4_0
                             {
                                 // The config file is always named vmconfig.dat inside the folder
                                 // given by strConfigBackingFile.
-                                sr = System.IO.File.OpenWrite(strConfigBackingFile + "\\vmconfig.dat");
-                                if (sr == null)
+                                configStream = System.IO.File.OpenWrite(strConfigBackingFile + "\\vmconfig.dat");
+                                if (configStream == null)
                                     throw new Exception("Error in opening the file to store the serialized info\n");
 
-                                formatter.Serialize(sr, vmConfigInfo);
-                                sr.Close();
+                                formatter.Serialize(configStream, vmConfigInfo);
+                                configStream.Close();
                                 LogCacheMsg += " vmconfig.dat file created for the VM" + VMhostName + "\n";
 
                                 // This runs after vmconfig.dat is written. A failure here still
@@ -753,9 +752,9 @@ namespace VCB_COM_4_0
                     FindAndDeleteBackupSnapshotEx(strVMUUID,SnapID,MorefID);
                 }
 
-                if (sr != null)
+                if (configStream != null)
                 {
-                    sr.Close();
+                    configStream.Close();
                 }
 
                 // The inner exception's text is folded into a new exception, so callers reading
