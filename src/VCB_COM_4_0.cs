@@ -106,13 +106,12 @@ namespace VCB_COM_4_0
                 }
 
 
-                DateTime currentTime = System.DateTime.Now;
-                string curTime = currentTime.ToString();
+                string curTime = DateTime.Now.ToString();
                 // The '/' characters from the local date format are replaced with '-', so the time
                 // part of the snapshot name holds no slashes. For job 12 and session 3 the name
                 // has the form "..._J12_S3_<date time>".
                 curTime = curTime.Replace('/', '-');
-                string snapshotName = "" + "_PELLARA-BACKUP_J" + jobID + "_S" + sessionID + "_" + curTime.ToString();
+                string snapshotName = "_PELLARA-BACKUP_J" + jobID + "_S" + sessionID + "_" + curTime;
 
 
                 // The snapshot does not capture memory, and the guest is asked to quiesce, so the
@@ -177,7 +176,7 @@ namespace VCB_COM_4_0
                         if (dynPropsValue != null && dynPropsValue.Length > 0)
                         {
                             VMSnapshot = (ManagedObjectReference)dynPropsValue[0].val;
-                            SnapID = VMSnapshot.Value.ToString();
+                            SnapID = VMSnapshot.Value;
 
                             // The spec is pointed at the snapshot itself, so the device list
                             // returned reflects the disk files as they are at snapshot time.
@@ -311,7 +310,7 @@ namespace VCB_COM_4_0
 
                                             VirtualDeviceFileBackingInfo backingInfo = (VirtualDeviceFileBackingInfo)device.backing;
                                             bootDiskFileName = backingInfo.fileName;
-                                            SnapURL += (backingInfo.fileName).ToString();
+                                            SnapURL += backingInfo.fileName;
                                             SnapURL += "*";
                                             SnapURLCount += 1;
                                             datastoreTypeList.Add(GetDataStoreType(backingInfo.datastore));
@@ -381,7 +380,7 @@ namespace VCB_COM_4_0
                                                 VirtualDeviceFileBackingInfo backingInfo = (VirtualDeviceFileBackingInfo)scsiBootDisk.backing;
 
                                                 bootDiskFileName = backingInfo.fileName;
-                                                SnapURL += (backingInfo.fileName).ToString();
+                                                SnapURL += backingInfo.fileName;
                                                 SnapURL += "*";
                                                 SnapURLCount += 1;
                                                 datastoreTypeList.Add(GetDataStoreType(backingInfo.datastore));
@@ -410,7 +409,7 @@ namespace VCB_COM_4_0
 
                                             if ((backing.diskMode == "independent_nonpersistent") || (backing.diskMode == "independent_persistent"))
                                             {
-                                                LogCacheMsg += " Skipping Independent Disk " + (backing).fileName + " for the backup.\n";
+                                                LogCacheMsg += " Skipping Independent Disk " + backing.fileName + " for the backup.\n";
                                                 continue;
                                             }
                                         }
@@ -421,7 +420,7 @@ namespace VCB_COM_4_0
 
                                             if ((backing.diskMode == "independent_nonpersistent") || (backing.diskMode == "independent_persistent"))
                                             {
-                                                LogCacheMsg += " Skipping Independent Disk " + (backing).fileName + " for the backup.\n";
+                                                LogCacheMsg += " Skipping Independent Disk " + backing.fileName + " for the backup.\n";
                                                 continue;
                                             }
                                         }
@@ -432,7 +431,7 @@ namespace VCB_COM_4_0
 
                                             if ((backing.diskMode == "independent_nonpersistent") || (backing.diskMode == "independent_persistent"))
                                             {
-                                                LogCacheMsg += " Skipping Independent Disk " + (backing).fileName + " for the backup.\n";
+                                                LogCacheMsg += " Skipping Independent Disk " + backing.fileName + " for the backup.\n";
                                                 continue;
                                             }
 
@@ -445,7 +444,7 @@ namespace VCB_COM_4_0
 
                                             if ((backing.diskMode == "independent_nonpersistent") || (backing.diskMode == "independent_persistent"))
                                             {
-                                                LogCacheMsg += " Skipping Independent Disk " + (backing).fileName + " for the backup.\n";
+                                                LogCacheMsg += " Skipping Independent Disk " + backing.fileName + " for the backup.\n";
                                                 continue;
                                             }
                                         }
@@ -460,12 +459,12 @@ namespace VCB_COM_4_0
                                             // than independent-disk skips.
                                             if (backing.compatibilityMode == "physicalMode")
                                             {
-                                                LogCacheMsg += " Skipping RDM Disk in physicalMode " + (backing).fileName + " for the backup.\n";
+                                                LogCacheMsg += " Skipping RDM Disk in physicalMode " + backing.fileName + " for the backup.\n";
                                                 continue;
                                             }
                                             else if ((backing.diskMode == "independent_nonpersistent") || (backing.diskMode == "independent_persistent"))
                                             {
-                                                LogCacheMsg += " Skipping Independent Disk " + (backing).fileName + " for the backup.\n";
+                                                LogCacheMsg += " Skipping Independent Disk " + backing.fileName + " for the backup.\n";
                                                 continue;
                                             }
                                         }
@@ -476,7 +475,7 @@ namespace VCB_COM_4_0
 
                                             if ((backing.diskMode == "independent_nonpersistent") || (backing.diskMode == "independent_persistent"))
                                             {
-                                                LogCacheMsg += " Skipping Independent Disk " + (backing).fileName + " for the backup.\n";
+                                                LogCacheMsg += " Skipping Independent Disk " + backing.fileName + " for the backup.\n";
                                                 continue;
                                             }
                                         }
@@ -487,7 +486,7 @@ namespace VCB_COM_4_0
                                         // Each added path also adds one datastore type entry.
                                         if (!(backingInfo.fileName.Equals(bootDiskFileName)))
                                         {
-                                            SnapURL += (backingInfo.fileName).ToString();
+                                            SnapURL += backingInfo.fileName;
                                             SnapURL += "*";
                                             SnapURLCount += 1;
                                             datastoreTypeList.Add(GetDataStoreType(backingInfo.datastore));
@@ -651,12 +650,12 @@ namespace VCB_COM_4_0
                                             // directory part, including the trailing '/', is kept.
                                             // For example, "[ds1] vm/disk.vmdk" keeps "[ds1] vm/"
                                             // and appends the newly formatted file name.
-                                            int lastSlash = (backingInfo.fileName).ToString().LastIndexOf('/');
+                                            int lastSlash = backingInfo.fileName.LastIndexOf('/');
 
                                             if (lastSlash != -1)
                                             {
                                                 string renamedPath;
-                                                renamedPath = backingInfo.fileName.ToString().Substring(0, lastSlash + 1);
+                                                renamedPath = backingInfo.fileName.Substring(0, lastSlash + 1);
 
                                                 string renamedFileName;
 
@@ -665,12 +664,12 @@ namespace VCB_COM_4_0
                                                     // datastoreNumber starts at 1 and goes up once for
                                                     // each disk renamed in datastore format, so each
                                                     // renamed disk gets a distinct number.
-                                                    renamedFileName = URLDataStoreFormat(backingInfo.fileName.ToString(), datastoreNumber);
+                                                    renamedFileName = URLDataStoreFormat(backingInfo.fileName, datastoreNumber);
                                                     ++datastoreNumber;
                                                 }
                                                 else
                                                 {
-                                                    renamedFileName = URLSimpleFormat(backingInfo.fileName.ToString());
+                                                    renamedFileName = URLSimpleFormat(backingInfo.fileName);
                                                 }
 
                                                 // A null result leaves that disk's config path
@@ -784,7 +783,6 @@ namespace VCB_COM_4_0
         {
 
             VIVersion = "";
-            int iRetVal = -1;
 
             try
             {
@@ -800,7 +798,6 @@ namespace VCB_COM_4_0
             }
             catch (Exception e)
             {
-                iRetVal = -111;
                 if (e.InnerException != null)
                 {
                     Ex_Local = new Exception(e.ToString() + "\n" + "Inner:" + e.InnerException.ToString() + "\n");
@@ -809,7 +806,7 @@ namespace VCB_COM_4_0
                 {
                     Ex_Local = e;
                 }
-                return iRetVal;
+                return -111;
             }
 
         }
@@ -823,7 +820,6 @@ namespace VCB_COM_4_0
         {
 
             ESXServerVersion = "";
-            int iRetVal = -1;
 
             try
             {
@@ -839,7 +835,6 @@ namespace VCB_COM_4_0
             }
             catch (Exception e)
             {
-                iRetVal = -111;
                 if (e.InnerException != null)
                 {
                     Ex_Local = new Exception(e.ToString() + "\n" + "Inner:" + e.InnerException.ToString() + "\n");
@@ -848,7 +843,7 @@ namespace VCB_COM_4_0
                 {
                     Ex_Local = e;
                 }
-                return iRetVal;
+                return -111;
             }
 
         }
